@@ -102,4 +102,49 @@ public sealed class DiagnosticsTests : IDisposable
             Assert.Equal(json, File.ReadAllText(file));
         }
     }
+
+    [Theory]
+    [InlineData("no root", "NotInstalled")]
+    [InlineData("no pointer", "VersionPointerMissing")]
+    [InlineData("1.0.0\n", "InvalidVersionPointer")]
+    [InlineData("1.2.3-..\nHASH\n", "InvalidVersionPointer")]
+    [InlineData("large pointer", "InvalidVersionPointer")]
+    [InlineData("no executable", "ClientExecutableMissing")]
+    [InlineData("other executable", "ClientHashMismatch")]
+    [InlineData("linked versions", "UnsafeInstallationPath")]
+    [InlineData("large executable", "ClientExecutableTooLarge")]
+    public void CollectReportsStatus(string change, string expected)
+    {
+        var root = MakeInstall(Path.Combine(temp, "root"), "client");
+        var pointer = Path.Combine(root, "current-version.txt");
+        var executable = Path.Combine(root, "versions", "1.0.0", "Runelanes.exe");
+        switch (change)
+        {
+            case "no root": root = Path.Combine(temp, "missing"); break;
+            case "no pointer": File.Delete(pointer); break;
+            // Over the 4096-byte bound and larger than any string, so reading it would fail.
+            case "large pointer": using (var stream = File.OpenWrite(pointer)) stream.SetLength(4L << 30); break;
+            case "no executable": File.Delete(executable); break;
+            case "other executable": File.WriteAllText(executable, "changed"); break;
+            case "linked versions":
+                Directory.Move(Path.Combine(root, "versions"), Path.Combine(temp, "versions"));
+                System.Diagnostics.Process.Start("ln", "-s " + Path.Combine(temp, "versions") + " " + Path.Combine(root, "versions")).WaitForExit();
+                break;
+            case "large executable": using (var stream = File.OpenWrite(executable)) stream.SetLength((256L << 20) + 1); break;
+            default: File.WriteAllText(pointer, change.Replace("HASH", Sha256("client"))); break;
+        }
+        var client = (Dictionary<string, object>)Diagnostics.Collect(root)["client"];
+        Assert.Equal(expected, client["status"]);
+        if (expected == "ClientHashMismatch") Assert.Equal(Sha256("changed"), client["executableSha256"]);
+    }
+
+    [Theory]
+    [InlineData("a\\\"}{[,:", "{\n  \"value\": \"a\\\\\\\"}{[,:\",\n  \"next\": 1\n}\n")]
+    // null stands for an empty list.
+    [InlineData(null, "{\n  \"value\": [\n    \n  ],\n  \"next\": 1\n}\n")]
+    public void ToJsonIndentsOutsideStrings(string text, string expected)
+    {
+        var report = new Dictionary<string, object> { { "value", text ?? (object)new List<object>() }, { "next", 1 } };
+        Assert.Equal(expected.Replace("\n", Environment.NewLine), Diagnostics.ToJson(report));
+    }
 }
