@@ -34,7 +34,7 @@ public sealed class DiagnosticsTests : IDisposable
             return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
     }
 
-    static int Main(params string[] args)
+    static int RunMain(params string[] args)
     {
         return (int)typeof(Diagnostics).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
     }
@@ -64,14 +64,14 @@ public sealed class DiagnosticsTests : IDisposable
     {
         var root = MakeInstall(Path.Combine(temp, "root"), "client");
         var file = Path.Combine(temp, "report.json");
-        Assert.Equal(0, Main("--report-output", file, "--install-root", root));
+        Assert.Equal(0, RunMain("--report-output", file, "--install-root", root));
         var report = File.ReadAllText(file);
         Assert.Contains("\"status\": \"VersionPointerMatches\"", report);
         Assert.Contains("\"version\": \"1.0.0\"", report);
         Assert.Contains("\"executableSha256\": \"" + Sha256("client") + "\"", report);
-        Assert.Equal(1, Main("--report-output", file, "--install-root", Path.Combine(temp, "missing")));
+        Assert.Equal(1, RunMain("--report-output", file, "--install-root", root));
         Assert.Equal(report, File.ReadAllText(file));
-        Assert.Equal(2, Main("--report-output", file, "--root", root));
+        Assert.Equal(2, RunMain("--report-output", file, "--root", root));
     }
 
     [Fact]
